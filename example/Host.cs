@@ -114,7 +114,7 @@ namespace CrimsonKingExample
                     default: output.Add($"unknown command: {w[0]}"); break;
                 }
             }
-            catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException || e is IOException)
+            catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException || e is IOException || e is System.Xml.XmlException)
             {
                 output.Add("error: " + e.Message);
             }
