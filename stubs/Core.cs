@@ -151,12 +151,8 @@ namespace Verse
         /// <summary>Saves the tick count, the storyteller and every component; maps and pawns stay in memory.</summary>
         public void Save(string path) => Scribe.Save(path, "game", ExposeData);
 
-        /// <summary>Creates the components anew and reads them, the ticks and the storyteller back.</summary>
-        public void Load(string path)
-        {
-            FillComponents();
-            Scribe.Load(path, ExposeData);
-        }
+        /// <summary>Once the file is read, creates the components anew and reads them, the ticks and the storyteller back.</summary>
+        public void Load(string path) => Scribe.Load(path, () => { FillComponents(); ExposeData(); });
 
         private void ExposeData()
         {
