@@ -126,7 +126,7 @@ namespace CrimsonKingExample
         private static IEnumerable<string> State()
         {
             var comp = CrimsonKingMod.GameComp;
-            yield return $"day {GenDate.DaysPassed}, tick {Find.TickManager.TicksGame}, adaptDays {Find.Storyteller.AdaptDays:F1}";
+            yield return $"day {GenDate.DaysPassed}, tick {Find.TickManager.TicksGame}, adaptDays {Find.StoryWatcher.watcherAdaptation.AdaptDays:F1}";
             foreach (FieldInfo f in comp.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
             {
                 object v = f.GetValue(comp);

@@ -479,11 +479,11 @@ namespace CrimsonKing
                         // Pawns already in a mental state are skipped, including the ones just
                         // enraged if their state started.
                         if (p.InMentalState) continue;
-                        var brain = p.health.hediffSet.GetBrain();
-                        // Deals 12 blunt damage aimed at the brain when one is found, or 18 with
+                        var head = p.health.hediffSet.GetNotMissingParts().FirstOrDefault(x => x.def == BodyPartDefOf.Head);
+                        // Deals 12 blunt damage aimed at the head when one is found, or 18 with
                         // no part chosen otherwise.
-                        DamageInfo dmg = brain != null
-                            ? new DamageInfo(DamageDefOf.Blunt, 12f, 0f, -1f, null, brain)
+                        DamageInfo dmg = head != null
+                            ? new DamageInfo(DamageDefOf.Blunt, 12f, 0f, -1f, null, head)
                             : new DamageInfo(DamageDefOf.Blunt, 18f, 0f, -1f, null);
                         p.TakeDamage(dmg);
                     }
@@ -713,9 +713,9 @@ namespace CrimsonKing
             SubmissionDebtDays -= drain;
 
             // Accelerate the storyteller by nudging adaptDays forward — effectively aging the colony
-            var sd = Find.Storyteller;
+            var sd = Find.StoryWatcher?.watcherAdaptation;
             if (sd == null) return;
-            // Reads the storyteller's non-public adaptDays field by reflection. FieldExists skips
+            // Reads the story watcher's non-public adaptDays field by reflection. FieldExists skips
             // the nudge when the field is absent, though the debt has already been reduced.
             var adaptField = Traverse.Create(sd).Field("adaptDays");
             if (adaptField.FieldExists())

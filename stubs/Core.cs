@@ -127,6 +127,7 @@ namespace Verse
         public readonly FactionManager factionManager = new FactionManager();
         public readonly List<Map> Maps = new List<Map>();
         public readonly Storyteller storyteller;
+        public readonly StoryWatcher storyWatcher = new StoryWatcher();
 
         public Game(StorytellerDef storytellerDef)
         {
@@ -148,16 +149,16 @@ namespace Verse
 
         public T GetComponent<T>() where T : GameComponent => components.OfType<T>().FirstOrDefault();
 
-        /// <summary>Saves the tick count, the storyteller and every component; maps and pawns stay in memory.</summary>
+        /// <summary>Saves the tick count, the adaptation days and every component; maps and pawns stay in memory.</summary>
         public void Save(string path) => Scribe.Save(path, "game", ExposeData);
 
-        /// <summary>Once the file is read, creates the components anew and reads them, the ticks and the storyteller back.</summary>
+        /// <summary>Once the file is read, creates the components anew and reads them, the ticks and the adaptation days back.</summary>
         public void Load(string path) => Scribe.Load(path, () => { FillComponents(); ExposeData(); });
 
         private void ExposeData()
         {
             tickManager.ExposeData();
-            storyteller.ExposeData();
+            storyWatcher.watcherAdaptation.ExposeData();
             foreach (GameComponent c in components) Scribe.Nested(c.GetType().FullName, c.ExposeData);
         }
     }
@@ -169,6 +170,7 @@ namespace Verse
         public static WindowStack WindowStack => Current.Game.windowStack;
         public static FactionManager FactionManager => Current.Game.factionManager;
         public static Storyteller Storyteller => Current.Game?.storyteller;
+        public static StoryWatcher StoryWatcher => Current.Game?.storyWatcher;
         public static Map AnyPlayerHomeMap => Current.Game?.Maps.FirstOrDefault(m => m.IsPlayerHome);
     }
 

@@ -45,6 +45,7 @@ namespace Verse
     public class HediffDef : Def { public bool injury; }
     public class MentalStateDef : Def { }
     public class DamageDef : Def { public HediffDef hediff; }
+    public class BodyPartDef : Def { public float hitPoints; }
     public class LetterDef : Def { }
 }
 
@@ -130,6 +131,12 @@ namespace RimWorld
         public static ThingDef Silver = new ThingDef { defName = "Silver", label = "silver" };
         public static ThingDef Gold = new ThingDef { defName = "Gold", label = "gold" };
         public static ThingDef MealSimple = new ThingDef { defName = "MealSimple", label = "simple meal", IsNutritionGivingIngestible = true };
+    }
+
+    public static class BodyPartDefOf
+    {
+        public static BodyPartDef Head = new BodyPartDef { defName = "Head", hitPoints = 25f };
+        public static BodyPartDef Brain = new BodyPartDef { defName = "Brain", hitPoints = 10f };
     }
 
     public static class DamageDefOf

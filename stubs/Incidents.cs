@@ -14,12 +14,9 @@ namespace RimWorld
     public class Storyteller
     {
         public StorytellerDef def;
-        private float adaptDays;
         public readonly List<FiringIncident> incidentLog = new List<FiringIncident>();
 
         public Storyteller(StorytellerDef def) { this.def = def; }
-
-        public float AdaptDays => adaptDays;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool TryFire(FiringIncident fi)
@@ -27,7 +24,17 @@ namespace RimWorld
             if (!fi.def.Worker.CanFireNow(fi.parms)) return false;
             return fi.def.Worker.TryExecute(fi.parms);
         }
+    }
 
+    public class StoryWatcher
+    {
+        public readonly StoryWatcher_Adaptation watcherAdaptation = new StoryWatcher_Adaptation();
+    }
+
+    public class StoryWatcher_Adaptation
+    {
+        private float adaptDays;
+        public float AdaptDays => adaptDays;
         public void ExposeData() => Scribe_Values.Look(ref adaptDays, "adaptDays", 0f);
     }
 
@@ -90,7 +97,7 @@ namespace RimWorld
         public static float DefaultThreatPointsNow(IIncidentTarget target)
         {
             int colonists = (target as Map)?.mapPawns.FreeColonists.Count ?? 0;
-            return Math.Max(35f, colonists * 100f * (1f + Find.Storyteller.AdaptDays / 100f));
+            return Math.Max(35f, colonists * 100f * (1f + Find.StoryWatcher.watcherAdaptation.AdaptDays / 100f));
         }
 
         public static IncidentParms DefaultParmsNow(IncidentCategoryDef incCat, IIncidentTarget target) =>

@@ -1,7 +1,8 @@
 /*
  * Stand-in of the game's API (things, pawns, maps, factions), not the game: a thing is a def and a
  * stack; a pawn keeps its hediffs, mental state, relations and ideoligion certainty; injuries add
- * up until the pawn is downed (30) or killed (100); a killed pawn is dead and leaves the map.
+ * up until the pawn is downed (30) or killed (100), or until they reach the hit points of the part
+ * they hit (head 25, brain 10), which kills; a killed pawn is dead and leaves the map.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -107,7 +108,8 @@ namespace Verse
         {
             if (Dead) return;
             float injuries = hediffSet.hediffs.Where(h => h.def.injury).Sum(h => h.Severity);
-            if (injuries >= 100f) pawn.Kill(dinfo, hediff);
+            // Both parts of the stand-in body are vital: losing either kills.
+            if (injuries >= 100f || hediff.Part != null && hediffSet.PartIsMissing(hediff.Part)) pawn.Kill(dinfo, hediff);
             else if (injuries >= 30f && !Downed) MakeDowned(dinfo, hediff);
         }
 
@@ -120,12 +122,19 @@ namespace Verse
         public readonly List<Hediff> hediffs = new List<Hediff>();
         public bool HasHediff(HediffDef def) => hediffs.Any(h => h.def == def);
         public Hediff GetFirstHediffOfDef(HediffDef def) => hediffs.FirstOrDefault(h => h.def == def);
-        public BodyPartRecord GetBrain() => BodyPartRecord.Brain;
+        public IEnumerable<BodyPartRecord> GetNotMissingParts() => BodyPartRecord.Body.Where(p => !PartIsMissing(p));
+
+        public bool PartIsMissing(BodyPartRecord part) =>
+            hediffs.Where(h => h.def.injury && h.Part == part).Sum(h => h.Severity) >= part.def.hitPoints;
     }
 
     public class BodyPartRecord
     {
-        public static readonly BodyPartRecord Brain = new BodyPartRecord { label = "brain" };
+        public static readonly BodyPartRecord Head = new BodyPartRecord { def = BodyPartDefOf.Head, label = "head" };
+        public static readonly BodyPartRecord Brain = new BodyPartRecord { def = BodyPartDefOf.Brain, label = "brain" };
+        /// <summary>The parts of every pawn's body.</summary>
+        public static readonly BodyPartRecord[] Body = { Head, Brain };
+        public BodyPartDef def;
         public string label;
     }
 

@@ -41,11 +41,11 @@ namespace CrimsonKing.Tests
         protected static int LettersLabeled(string start) => Find.LetterStack.letters.FindAll(l => l.label.StartsWith(start)).Count;
         protected static FiringIncident LastIncident => Find.Storyteller.incidentLog[Find.Storyteller.incidentLog.Count - 1];
 
-        /// <summary>Loads a save that stands at the given day with nothing else recorded.</summary>
-        protected static void LoadAtDay(int day)
+        /// <summary>Loads a save that stands at the given day with only the given fields of the game component recorded.</summary>
+        protected static void LoadAtDay(int day, string comp = "")
         {
             string path = Path.Combine(Dir, "day.xml");
-            File.WriteAllText(path, $"<game><ticksGame>{day * GenDate.TicksPerDay}</ticksGame></game>");
+            File.WriteAllText(path, $"<game><ticksGame>{day * GenDate.TicksPerDay}</ticksGame><CrimsonKing.CrimsonKingGameComp>{comp}</CrimsonKing.CrimsonKingGameComp></game>");
             Current.Game.Load(path);
         }
 

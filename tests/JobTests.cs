@@ -117,10 +117,20 @@ namespace CrimsonKing.Tests
             Assert.Equal(new[] { 300, 45, 24 }, HomeMap.listerThings.AllThings.Where(t => t.def == ThingDefOf.Silver || t.def == ThingDefOf.Gold).Select(t => t.stackCount));
             Assert.Equal(1, LettersLabeled("The King's Tithe"));
             Assert.InRange(pawns.Count(p => p.mindState.mentalStateHandler.CurState?.def == MentalStateDefOf.Berserk), 2, 3);
-            Assert.All(pawns.Where(p => !p.InMentalState), p => Assert.Equal(BodyPartRecord.Brain, p.health.hediffSet.GetFirstHediffOfDef(HediffDefOf.Bruise).Part));
+            Assert.All(pawns.Where(p => !p.InMentalState), p => Assert.Equal(BodyPartRecord.Head, p.health.hediffSet.GetFirstHediffOfDef(HediffDefOf.Bruise).Part));
             var raids = Find.Storyteller.incidentLog.Where(f => f.def == IncidentDefOf.RaidEnemy).Select(f => f.parms.points);
             Assert.Equal(new[] { 700f, 1000f }, raids);
             Assert.Equal(1, LettersLabeled("The Void Opens"));
+        }
+
+        [Fact]
+        public void SeventhSealBruisesTheHeadsOfColonistsFreeOfAMentalState()
+        {
+            LoadAtDay(270, "<sealsOpened>" + string.Concat(Enumerable.Repeat("<li>True</li>", 6)) + "</sealsOpened>");
+            Host.Ticks(1);
+            var bruised = HomeMap.mapPawns.FreeColonists.Where(p => !p.InMentalState).ToList();
+            Assert.Equal(3, bruised.Count);
+            Assert.All(bruised, p => Assert.Equal(BodyPartRecord.Head, p.health.hediffSet.GetFirstHediffOfDef(HediffDefOf.Bruise).Part));
         }
 
         [Fact]
@@ -173,7 +183,7 @@ namespace CrimsonKing.Tests
             OpenWatchesAndPick("Submit", "We accept");
             Host.Ticks(3 * GenDate.TicksPerDay);
             Assert.Equal(5f, Comp.SubmissionDebtDays);
-            Assert.Equal(3f, Find.Storyteller.AdaptDays);
+            Assert.Equal(3f, Find.StoryWatcher.watcherAdaptation.AdaptDays);
             Assert.Equal(515f, StorytellerUtility.DefaultThreatPointsNow(HomeMap));
         }
 
