@@ -82,9 +82,9 @@ namespace CrimsonKing
                     // silence days and a 5-day delay the void is due two days after the silence
                     // ends.
                     comp.KingWatchesPending = false;
-                    comp.SilenceEndTick     = Find.TickManager.TicksGame + s.silenceDurationDays * 60000;
+                    comp.SilenceEndTick     = Find.TickManager.TicksGame + s.silenceDurationDays * GenDate.TicksPerDay;
                     comp.VoidEventPending   = true;
-                    comp.VoidEventTick      = Find.TickManager.TicksGame + daysDelay * 60000;
+                    comp.VoidEventTick      = Find.TickManager.TicksGame + daysDelay * GenDate.TicksPerDay;
                     Find.LetterStack.ReceiveLetter(
                         "The Void Accepts",
                         $"Your colonists open themselves to the dark between the stars.\n\n" +

@@ -491,7 +491,7 @@ namespace CrimsonKing
                     AddCorruption(50f);
                     // Queue a victory check — if the colony survives 3 days from now, declare victory
                     victoryCheckPending = true;
-                    victoryCheckTick = Find.TickManager.TicksGame + 180000;
+                    victoryCheckTick = Find.TickManager.TicksGame + 3 * GenDate.TicksPerDay;
                     break;
             }
         }
@@ -634,7 +634,7 @@ namespace CrimsonKing
             // Example: a silenceDurationDays of 3 ends the silence 180000 ticks from now.
             SilenceEndTick = Find.TickManager.TicksGame + S.silenceDurationDays * GenDate.TicksPerDay;
             if (S.enableSubmissionDebt)
-                SubmissionDebtDays += 8f;
+                SubmissionDebtDays += CrimsonKingSettings_Const.SubmissionDebt;
             Find.LetterStack.ReceiveLetter(
                 "The King's Silence",
                 $"{S.silenceDurationDays} days of silence granted. " +
@@ -914,8 +914,7 @@ namespace CrimsonKing
             {
                 // The ceiling matches one submission's 8 days, so stacked debt above 8 shows a
                 // full bar.
-                float ceiling = 8f;
-                float pct = Mathf.Clamp01(SubmissionDebtDays / ceiling);
+                float pct = Mathf.Clamp01(SubmissionDebtDays / CrimsonKingSettings_Const.SubmissionDebt);
                 string label = $"Debt   {SubmissionDebtDays:F1} days";
                 DrawBar(innerX, curY, barW, OverlayRowH, pct, label,
                     fill: new Color(0.70f, 0.45f, 0.05f),

@@ -94,7 +94,7 @@ namespace CrimsonKing
                     comp.KingWatchesPending = false;
                     // The silence ends silenceDurationDays × 60000 ticks after the choice, 180000
                     // ticks at the default of 3 days.
-                    comp.SilenceEndTick = Find.TickManager.TicksGame + s.silenceDurationDays * 60000;
+                    comp.SilenceEndTick = Find.TickManager.TicksGame + s.silenceDurationDays * GenDate.TicksPerDay;
 
                     Find.LetterStack.ReceiveLetter(
                         "The King Accepts",
