@@ -352,19 +352,19 @@ namespace CrimsonKing
                         p.health.AddHediff(food);
                     }
                     // Rot some stored food
-                    var food2 = map.listerThings.ThingsInGroup(ThingRequestGroup.FoodSourceNotPlantOrTree)
+                    var storedFood = map.listerThings.ThingsInGroup(ThingRequestGroup.FoodSourceNotPlantOrTree)
                         .Where(t => !(t is Building) && !t.def.IsDrug && t.def.IsNutritionGivingIngestible)
                         .ToList();
-                    food2.Shuffle();
+                    storedFood.Shuffle();
                     // Whole stacks are destroyed. For example, 10 food things gives 10 / 4 = 2,
                     // and 3 things gives max(1, 0) = 1. With 0 things the count is 1, but the loop
                     // bound stops it before any index.
-                    int toRot = Math.Max(1, food2.Count / 4);
-                    for (int i = 0; i < toRot && i < food2.Count; i++)
+                    int toRot = Math.Max(1, storedFood.Count / 4);
+                    for (int i = 0; i < toRot && i < storedFood.Count; i++)
                     {
                         // The Destroyed check skips things already gone by the time the loop
                         // reaches them.
-                        if (!food2[i].Destroyed) food2[i].Destroy(DestroyMode.Vanish);
+                        if (!storedFood[i].Destroyed) storedFood[i].Destroy(DestroyMode.Vanish);
                     }
                     break;
 
@@ -380,16 +380,16 @@ namespace CrimsonKing
                         if (pairsBroken.Contains(p)) continue;
                         // Lover is checked first; spouse is used only when the pawn has no lover
                         // relation.
-                        var lover = p.relations?.GetFirstDirectRelationPawn(PawnRelationDefOf.Lover)
+                        var partner = p.relations?.GetFirstDirectRelationPawn(PawnRelationDefOf.Lover)
                                  ?? p.relations?.GetFirstDirectRelationPawn(PawnRelationDefOf.Spouse);
                         // The partner must also be a listed colonist, so relations to pawns off
                         // the map or outside the colony stay intact.
-                        if (lover != null && pawns.Contains(lover) && !pairsBroken.Contains(lover))
+                        if (partner != null && pawns.Contains(partner) && !pairsBroken.Contains(partner))
                         {
-                            p.relations.TryRemoveDirectRelation(PawnRelationDefOf.Lover, lover);
+                            p.relations.TryRemoveDirectRelation(PawnRelationDefOf.Lover, partner);
                             // Both relation kinds are removed, whichever one was found.
-                            p.relations.TryRemoveDirectRelation(PawnRelationDefOf.Spouse, lover);
-                            pairsBroken.Add(p); pairsBroken.Add(lover); broken++;
+                            p.relations.TryRemoveDirectRelation(PawnRelationDefOf.Spouse, partner);
+                            pairsBroken.Add(p); pairsBroken.Add(partner); broken++;
                         }
                     }
                     var socialFight = DefDatabase<IncidentDef>.GetNamedSilentFail("SocialFight");
@@ -713,11 +713,11 @@ namespace CrimsonKing
             SubmissionDebtDays -= drain;
 
             // Accelerate the storyteller by nudging adaptDays forward — effectively aging the colony
-            var sd = Find.StoryWatcher?.watcherAdaptation;
-            if (sd == null) return;
+            var adaptation = Find.StoryWatcher?.watcherAdaptation;
+            if (adaptation == null) return;
             // Reads the story watcher's non-public adaptDays field by reflection. FieldExists skips
             // the nudge when the field is absent, though the debt has already been reduced.
-            var adaptField = Traverse.Create(sd).Field("adaptDays");
+            var adaptField = Traverse.Create(adaptation).Field("adaptDays");
             if (adaptField.FieldExists())
                 adaptField.SetValue(adaptField.GetValue<float>() + drain);
         }
